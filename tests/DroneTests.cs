@@ -136,8 +136,15 @@ public class DroneTests
         var tame = Host.Spawn<Pawn>("Deer", map, 50, 60);
         tame.Faction = Faction.OfPlayer;
         var deer = Host.Spawn<Pawn>("Deer", map, 70, 60);
-        Host.TickUntil(map, () => Host.Line(beacon, 1) == "进度：1/5");
-        Assert.True(deer.Dead);
+        var hits = new List<int>();
+        for (int t = 0; !deer.Dead; t++)
+        {
+            int hp = deer.HitPoints;
+            map.MapTick();
+            if (deer.HitPoints < hp) hits.Add(t);
+        }
+        Assert.Equal(new[] { 60, 60 }, hits.Zip(hits.Skip(1), (a, b) => b - a));
+        Host.TickUntil(map, () => Host.Line(beacon, 1) == "进度：1/5", 2);
         Assert.False(tame.Dead);
         Assert.False(deer.Corpse.IsForbidden(Faction.OfPlayer));
     }
