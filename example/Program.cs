@@ -40,6 +40,7 @@ foreach (string relicName in new[] { "AutoBeacon_MiningRelic", "AutoBeacon_Loggi
     deploy.action();
     Find.Targeter.Choose(landing);
     var beacon = map.listerThings.AllThings.OfType<Building_AutoBeacon>().Single();
+    if (relic.stackCount != 1 || !Find.Effects.Contains("DropPod")) throw new InvalidOperationException("信标未经空投舱送达");
     Console.WriteLine($"\n== {relic.def.label}：{deploy.defaultLabel}，剩余 {relic.stackCount}；{beacon.def.label}由空投舱送达 {beacon.Position}");
 
     int messages = 0, letters = 0;

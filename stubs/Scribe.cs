@@ -1,5 +1,6 @@
 // Stand-in for the host game's save system (not the game): a map's things and lords are written to
-// XML and read back in two passes, values first, then references to the loaded objects.
+// XML and read back in two passes, values first, then references to the loaded objects. What a
+// pawn carries is not saved.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
