@@ -1,8 +1,8 @@
 /*
  * Walks a colonist to the prey in target A and melees it every 60 ticks until it is null, dead or
  * downed, which ends the job as succeeded. Only the beacon in target B is watched for despawning
- * or forbidding. Whenever the toil finishes, the beacon's OnCombatKill is called if the prey and a
- * living beacon still exist.
+ * or forbidding. Whenever the toil finishes, the beacon's OnCombatKill is called if the prey is dead
+ * or downed and a living beacon still exists. Prey that moves away is followed before the next attack.
  */
 using System.Collections.Generic;
 using RimWorld;
@@ -43,6 +43,12 @@ namespace AutoBeacon
                 }
 
                 pawn.rotationTracker.FaceTarget(target);
+                if (!pawn.Position.AdjacentTo8WayOrInside(target.Position))
+                {
+                    // 猎物跑开时追上去，追上前不计时
+                    pawn.pather.StartPath(target, PathEndMode.Touch);
+                    return;
+                }
                 ticksUntilAttack--;
                 
                 if (ticksUntilAttack <= 0)
@@ -53,13 +59,12 @@ namespace AutoBeacon
             };
             hunt.defaultCompleteMode = ToilCompleteMode.Never;
             
-            // Finish actions run however the toil ends, so this call is not limited to a downed or
-            // dead target.
+            // Finish actions run however the toil ends, so only a downed or dead target is counted.
             hunt.AddFinishAction(delegate
             {
                 Pawn target = job.targetA.Pawn;
                 var b = Beacon;
-                if (target != null && b != null && !b.Destroyed)
+                if (target != null && (target.Dead || target.Downed) && b != null && !b.Destroyed)
                 {
                     b.OnCombatKill(target, pawn);
                 }

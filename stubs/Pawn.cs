@@ -16,12 +16,14 @@ namespace Verse
         public Pawn_RotationTracker rotationTracker = new Pawn_RotationTracker();
         public Pawn_MeleeVerbs meleeVerbs;
         public Pawn_JobTracker jobs;
+        public Pawn_PathFollower pather;
         public Corpse Corpse;
 
         public Pawn()
         {
             meleeVerbs = new Pawn_MeleeVerbs { pawn = this };
             jobs = new Pawn_JobTracker(this);
+            pather = new Pawn_PathFollower { pawn = this };
         }
 
         public bool Dead { get; private set; }
@@ -37,6 +39,7 @@ namespace Verse
                 if (mindState.duty?.def.thinkNode?.IssueJob(this) is Job job) jobs.StartJob(job);
                 else if (mindState.exitMap) StepOffMap();
             }
+            pather.PatherTick();
             jobs.curDriver?.DriverTick();
         }
 

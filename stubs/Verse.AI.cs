@@ -110,6 +110,21 @@ namespace Verse.AI
         }
     }
 
+    /// <summary>Walks its pawn a cell a tick toward the thing it was sent to, until it touches it.</summary>
+    public class Pawn_PathFollower
+    {
+        internal Pawn pawn;
+        Thing destination;
+
+        public void StartPath(LocalTargetInfo dest, PathEndMode peMode) => destination = dest.Thing;
+
+        internal void PatherTick()
+        {
+            if (destination == null || !destination.Spawned || pawn.Position.AdjacentTo8WayOrInside(destination.Position)) destination = null;
+            else pawn.Position = pawn.Position.StepToward(destination.Position);
+        }
+    }
+
     public static class ToilEffects
     {
         public static Toil WithProgressBar(this Toil toil, TargetIndex ind, Func<float> progressGetter, bool interpolateBetweenActorAndTarget = false, float offsetZ = -0.5f)

@@ -22,7 +22,7 @@ namespace Verse
         public override int GetHashCode() => x * 7919 + z;
         public override string ToString() => $"({x}, {y}, {z})";
         public float DistanceTo(IntVec3 o) => (float)Math.Sqrt((x - o.x) * (x - o.x) + (z - o.z) * (z - o.z));
-        internal bool AdjacentTo8WayOrInside(IntVec3 o) => Math.Abs(x - o.x) <= 1 && Math.Abs(z - o.z) <= 1;
+        public bool AdjacentTo8WayOrInside(IntVec3 o) => Math.Abs(x - o.x) <= 1 && Math.Abs(z - o.z) <= 1;
         internal IntVec3 StepToward(IntVec3 o) => new IntVec3(x + Math.Sign(o.x - x), 0, z + Math.Sign(o.z - z));
     }
 

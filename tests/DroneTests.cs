@@ -137,16 +137,28 @@ public class DroneTests
         tame.Faction = Faction.OfPlayer;
         var deer = Host.Spawn<Pawn>("Deer", map, 70, 60);
         var hits = new List<int>();
-        for (int t = 0; !deer.Dead; t++)
+        for (int t = 0; !deer.Dead && t < 2000; t++)
         {
             int hp = deer.HitPoints;
             map.MapTick();
+            if (deer.HitPoints < hp && hits.Count == 0) deer.Position = new IntVec3(80, 0, 60); // it runs off after the first hit
             if (deer.HitPoints < hp) hits.Add(t);
         }
-        Assert.Equal(new[] { 60, 60 }, hits.Zip(hits.Skip(1), (a, b) => b - a));
+        Assert.Equal(new[] { 70, 60 }, hits.Zip(hits.Skip(1), (a, b) => b - a));
         Host.TickUntil(map, () => Host.Line(beacon, 1) == "进度：1/5", 2);
         Assert.False(tame.Dead);
         Assert.False(deer.Corpse.IsForbidden(Faction.OfPlayer));
+    }
+
+    [Fact]
+    public void AHuntCutShortByTheDronesDeathCountsNoKill()
+    {
+        Map map = Host.NewMap();
+        var beacon = Host.Deploy("AutoBeacon_HuntingBeacon", map);
+        var deer = Host.Spawn<Pawn>("Deer", map, 70, 60);
+        Host.TickUntil(map, () => deer.HitPoints < deer.MaxHitPoints, 200);
+        Host.Drones(map).Single(d => d.CurJob?.targetA.Thing == deer).Kill();
+        Assert.Equal("进度：0/5", Host.Line(beacon, 1));
     }
 
     [Theory]
