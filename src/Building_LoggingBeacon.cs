@@ -46,20 +46,20 @@ namespace AutoBeacon
             Plant plant = target as Plant;
             if (plant == null) return false;
 
-            int fireDamage = 20;
+            int damage = 20;
 
             // A tree at 20 HP or less is felled on this hit; one at 60 HP, if each hit removes the
             // full 20, goes to 40, then 20, and completes on the third hit.
-            if (target.HitPoints <= fireDamage)
+            if (target.HitPoints <= damage)
             {
                 // 计算木材产出并加入 Inventory
                 int wood = plant.YieldNow();
                 ThingDef harvestedThing = plant.def.plant.harvestedThingDef;
                 if (wood > 0 && harvestedThing != null && pawn.inventory != null)
                 {
-                    Thing wood_thing = ThingMaker.MakeThing(harvestedThing);
-                    wood_thing.stackCount = wood;
-                    pawn.inventory.innerContainer.TryAdd(wood_thing);
+                    Thing woodThing = ThingMaker.MakeThing(harvestedThing);
+                    woodThing.stackCount = wood;
+                    pawn.inventory.innerContainer.TryAdd(woodThing);
                 }
 
                 // Assist mode doubles the output: the drone carries one stack and an identical
@@ -67,9 +67,9 @@ namespace AutoBeacon
                 if (!isBadBeacon && wood > 0 && harvestedThing != null)
                 {
                     // 协助模式：掉落一份木材
-                    Thing wood_drop = ThingMaker.MakeThing(harvestedThing);
-                    wood_drop.stackCount = wood;
-                    GenPlace.TryPlaceThing(wood_drop, target.Position, Map, ThingPlaceMode.Near);
+                    Thing woodDrop = ThingMaker.MakeThing(harvestedThing);
+                    woodDrop.stackCount = wood;
+                    GenPlace.TryPlaceThing(woodDrop, target.Position, Map, ThingPlaceMode.Near);
                 }
                 // The tree is vanished in both modes rather than cut.
                 target.Destroy(DestroyMode.Vanish);
@@ -79,7 +79,7 @@ namespace AutoBeacon
             else
             {
                 // Apply blunt damage
-                DamageInfo dinfo = new DamageInfo(DamageDefOf.Blunt, fireDamage, 0, -1, pawn);
+                DamageInfo dinfo = new DamageInfo(DamageDefOf.Blunt, damage, 0, -1, pawn);
                 target.TakeDamage(dinfo);
                 return false;
             }
