@@ -52,12 +52,11 @@ namespace AutoBeacon
             work.WithProgressBar(TargetIndex.A, () =>
             {
                 if (TargetResource == null || TargetResource.Destroyed) return 0f;
-                return 1f - (float)TargetResource.HitPoints / (float)TargetResource.MaxHitPoints;
+                return 1f - (float)TargetResource.HitPoints / TargetResource.MaxHitPoints;
             });
             
             work.tickAction = delegate
             {
-                Pawn pawn = base.pawn;
                 Thing target = TargetResource;
                 if (target == null || target.Destroyed)
                 {

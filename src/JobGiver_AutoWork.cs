@@ -22,8 +22,7 @@ namespace AutoBeacon
             // 优先级 1：背包满则返回
             if (IsInventoryFull(pawn))
             {
-                Job depositJob = JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("AutoBeacon_Deposit"), beacon);
-                return depositJob;
+                return JobMaker.MakeJob(DefDatabase<JobDef>.GetNamed("AutoBeacon_Deposit"), beacon);
             }
 
             // 优先级 2：让信标自己找目标（支持不同类型资源）
@@ -32,8 +31,7 @@ namespace AutoBeacon
             if (workTarget != null)
             {
                 // The beacon subclass decides both the target and the job used on it.
-                Job workJob = beacon.CreateWorkJob(pawn, workTarget);
-                return workJob;
+                return beacon.CreateWorkJob(pawn, workTarget);
             }
 
             // 优先级 3：等待中，背包有货也带回去
