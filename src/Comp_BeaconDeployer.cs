@@ -35,7 +35,7 @@ namespace AutoBeacon
             if (beaconDef == null) return;
 
             // The map is captured when targeting starts and reused inside the callback.
-            Map map = this.parent.Map;
+            Map map = parent.Map;
 
             // 开始瞄准信标落点
             Find.Targeter.BeginTargeting(
@@ -46,8 +46,8 @@ namespace AutoBeacon
                 },
                 delegate (LocalTargetInfo target)
                 {
-                    IntVec3 node = target.Cell;
-                    if (!node.InBounds(map)) return;
+                    IntVec3 cell = target.Cell;
+                    if (!cell.InBounds(map)) return;
 
                     // 生成信标实体
                     Thing spawned = ThingMaker.MakeThing(beaconDef);
@@ -64,7 +64,7 @@ namespace AutoBeacon
                     // The beacon arrives by drop pod near the chosen cell; afterwards one relic is
                     // consumed, splitting one off a larger stack so the rest remains.
                     DropPodUtility.DropThingsNear(
-                        node, map, things,
+                        cell, map, things,
                         110, false, false, true, true, true, null
                     );
 
@@ -80,14 +80,13 @@ namespace AutoBeacon
         public override IEnumerable<Gizmo> CompGetGizmosExtra()
         {
             // A single button whose action opens the targeter.
-            Command_Action command = new Command_Action
+            yield return new Command_Action
             {
                 defaultLabel = "部署信标",
                 defaultDesc = "激活此信标需要选择落点位置。",
                 icon = ContentFinder<Texture2D>.Get("UI/Designators/LandingPoint"),
                 action = StartDeploy
             };
-            yield return command;
         }
     }
 }
